@@ -103,8 +103,8 @@ public partial class ActiveRagdoll : Node3D
 
 	public override void _Ready()
 	{
-		// With accumulation off, _Input sees every motion event. mouseDelta keeps only the last
-		// one per frame.
+		// With accumulation off, _Input sees every motion event. mouseDelta adds them all up over
+		// the frame.
 		Godot.Input.SetUseAccumulatedInput(false);
 
 		RightFoot!.Connect("body_entered", new Callable(this, nameof(OnRightFootEnter)));
@@ -328,8 +328,7 @@ public partial class ActiveRagdoll : Node3D
 	{
 		if (@event is InputEventMouseMotion mouseMotion)
 		{
-			mouseDelta.X = mouseMotion.ScreenRelative.X;
-			mouseDelta.Y = mouseMotion.ScreenRelative.Y;
+			mouseDelta += mouseMotion.ScreenRelative;
 		}
 	}
 
