@@ -68,16 +68,17 @@ public class Game
 		scene.AddChild(ragdoll);
 		foreach (var body in Bodies)
 		{
+			// There are no gravity, floor or joints here: the torso and the calves are held upright,
+			// and the calves on the floor, as those would hold them.
+			bool upright = body.Name is "Torso" || body.Name.EndsWith("Calf");
 			Add(ragdoll, ragdoll, new RigidBody3D
 			{
 				Name = body.Name, Position = body.At, Mass = body.Mass, LinearDamp = body.LinearDamp, AngularDamp = body.AngularDamp,
+				AxisLockLinearY = body.Name.EndsWith("Calf"), AxisLockAngularX = upright, AxisLockAngularZ = upright,
 			});
 		}
 		// Turned a little, so that it never faces exactly away from where it goes.
-		RigidBody3D torso = ragdoll.GetNode<RigidBody3D>("Torso");
-		torso.Rotation = new(0, yaw, 0);
-		// Held upright, as the joints and gravity would hold it; it turns about the vertical only.
-		torso.AxisLockAngularX = torso.AxisLockAngularZ = true;
+		ragdoll.GetNode<Node3D>("Torso").Rotation = new(0, yaw, 0);
 		landing.Add(Add(ragdoll, ragdoll.GetNode("RightCalf"), new Area3D { Name = "RightFoot", Position = new(0, -0.35f, 0) }));
 		landing.Add(Add(ragdoll, ragdoll.GetNode("LeftCalf"), new Area3D { Name = "LeftFoot", Position = new(0, -0.35f, 0) }));
 		Add(ragdoll, ragdoll, new Timer { Name = "AttackTimer", WaitTime = ragdoll is ActiveRagdoll ? 0.5 : 2, OneShot = true });
@@ -125,9 +126,7 @@ public class Game
 					Input.ParseInputEvent(new InputEventMouseMotion { ScreenRelative = new(Number(word[1]), Number(word[2])) });
 					return null;
 				case "touch" or "leave" when word.Length == 3:
-					Node area = Find<Node>(word[1]) ?? throw new FormatException("no node " + word[1]);
-					Node body = Find<Node>(word[2]) ?? throw new FormatException("no node " + word[2]);
-					area.EmitSignal(word[0] == "touch" ? "body_entered" : "body_exited", body);
+					Typed(word[1]).EmitSignal(word[0] == "touch" ? "body_entered" : "body_exited", Typed(word[2]));
 					return null;
 				case "rebore" when word.Length == 4:
 					Node player = Find<ActiveRagdoll>("ActiveRagdoll") ?? throw new FormatException("no player");
@@ -149,6 +148,11 @@ public class Game
 		}
 		return $"cannot read \"{line}\"";
 	}
+
+	// A node path as typed: the whole path, or a ragdoll and the name of one of its parts
+	// ("ActiveRagdoll/RightFist").
+	private Node Typed(string path) =>
+		Find<Node>(path) ?? Find<Node>(path.Split('/')[0])?.FindChild(path.Split('/')[^1]) ?? throw new FormatException("no node " + path);
 
 	private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
 
