@@ -26,7 +26,7 @@ public class Game
 	// where its height controller rests over the calves, so that a ragdoll left alone stays put.
 	private static readonly (string Name, Vector3 At, float Mass, float LinearDamp, float AngularDamp)[] Bodies =
 	{
-		("Torso", new(0, 0.45f + 0.95f * 0.9f, 0), 30, 0, 5),
+		("Torso", new(0, 0.45f + 0.95f * 0.9f, 0), 30, 0, 2),
 		("Head", new(0, 1.9f, 0), 5, 0, 0),
 		("Hips", new(0, 0.95f, 0), 10, 0, 0),
 		("RightArm", new(-0.35f, 1.45f, 0), 3, 0, 0),

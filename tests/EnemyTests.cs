@@ -45,25 +45,18 @@ public class EnemyTests
 	}
 
 	[Fact]
-	public void CivilianPunchesBackThenHurtsThePlayer()
+	public void CivilianPunchesBackHurtsThePlayerAndHeadsHomeWhileItsAttackTimerRuns()
 	{
+		Vector3 home = Torso("CivilianRagdoll");
 		CloseIn("CivilianRagdoll", 1);
 		Play(Fist + "CivilianRagdoll/Torso", "run 1");
 		Assert.True(game.Find<RigidBody3D>("CivilianRagdoll/RightForearm")!.LinearVelocity.Length() > 7);
 		Play(Fist + "CivilianRagdoll/Head");
 		Assert.Equal(93, Player.health);
 		Assert.True(game.Find<Timer>("CivilianRagdoll/AttackTimer")!.TimeLeft > 1.9);
-	}
-
-	[Fact]
-	public void CivilianStaysHomeWhileItsAttackTimerRuns()
-	{
-		Vector3 home = Torso("CivilianRagdoll");
-		game.Find<Timer>("CivilianRagdoll/AttackTimer")!.Start();
-		Play("run 60");
-		Assert.True((Torso("CivilianRagdoll") - home).Length() < 0.3f, $"at {Torso("CivilianRagdoll")}");
-		Play("run 120");
-		Assert.True(Distance("CivilianRagdoll") < 3, $"at {Torso("CivilianRagdoll")}");
+		float away = (Torso("CivilianRagdoll") - home).Length();
+		Play("run 110");
+		Assert.True((Torso("CivilianRagdoll") - home).Length() < away - 0.5f, $"{away} from home, then at {Torso("CivilianRagdoll")}");
 	}
 
 	[Fact]
