@@ -65,8 +65,6 @@ namespace Godot
 
 		internal Basis(Vector3 x, Vector3 y, Vector3 z) { X = x; Y = y; Z = z; }
 
-		internal static Basis Identity => new(new(1, 0, 0), new(0, 1, 0), new(0, 0, 1));
-
 		internal static Basis FromAxisAngle(Vector3 axis, float angle) =>
 			new(new Vector3(1, 0, 0).Rotated(axis, angle), new Vector3(0, 1, 0).Rotated(axis, angle), new Vector3(0, 0, 1).Rotated(axis, angle));
 
@@ -96,7 +94,7 @@ namespace Godot
 		public Basis Basis;
 		public Vector3 Origin;
 
-		public Transform3D(Basis basis, Vector3 origin) { Basis = basis; Origin = origin; }
+		internal Transform3D(Basis basis, Vector3 origin) { Basis = basis; Origin = origin; }
 
 		// The stand-in has no scale, so the basis inverts by transposing.
 		internal readonly Transform3D AffineInverse()
