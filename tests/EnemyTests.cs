@@ -34,6 +34,14 @@ public class EnemyTests
 		Play("release move_forward");
 	}
 
+	private void Touch(string body, int times)
+	{
+		for (int touch = 0; touch < times; touch++)
+		{
+			Play(Fist + body);
+		}
+	}
+
 	private void Attack() => Play("press move_forward", "press attack", "run 1", "release attack", "release move_forward");
 
 	[Fact]
@@ -88,10 +96,7 @@ public class EnemyTests
 		CivilianRagdoll civilian = Civilian;
 		CloseIn("CivilianRagdoll", 1);
 		Attack();
-		for (int touch = 0; touch < 17; touch++)
-		{
-			Play(Fist + "CivilianRagdoll/Torso");
-		}
+		Touch("CivilianRagdoll/Torso", 17);
 		Play("run 1");
 		Assert.Null(game.Find<Node>("CivilianRagdoll"));
 		Assert.Equal(8f, Player.Strength);
@@ -132,10 +137,7 @@ public class EnemyTests
 		ActiveRagdoll player = Player;
 		CloseIn("OldmanRagdoll", 3);
 		Attack();
-		for (int touch = 0; touch < 67; touch++)
-		{
-			Play(Fist + "OldmanRagdoll/Torso");
-		}
+		Touch("OldmanRagdoll/Torso", 67);
 		Play("run 1");
 		Assert.Equal("res://WinScreen.tscn", game.Tree.CurrentScene!.SceneFilePath);
 		Assert.Equal(8f, player.Strength);
@@ -147,10 +149,7 @@ public class EnemyTests
 		ActiveRagdoll player = Player;
 		CloseIn("CivilianRagdoll", 1);
 		Play(Fist + "CivilianRagdoll/Torso", "run 1");
-		for (int touch = 0; touch < 15; touch++)
-		{
-			Play(Fist + "CivilianRagdoll/Torso");
-		}
+		Touch("CivilianRagdoll/Torso", 15);
 		Assert.Equal(-5, player.health);
 		Play("run 1");
 		Assert.NotSame(player, Player);
