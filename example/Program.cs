@@ -112,9 +112,9 @@ public class Game
 		string[] word = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 		try
 		{
-			switch (word.Length > 0 ? word[0] : "")
+			switch (word.Length > 0 ? word[0] : null)
 			{
-				case "" when word.Length == 0:
+				case null:
 					return null;
 				case "press" when word.Length == 2:
 					Input.ActionPress(word[1]);
