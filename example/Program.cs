@@ -168,9 +168,9 @@ public class Game
 				$" | health {p.health}/{p.maxHealth} strength {p.Strength} jump {p.jumpForce} run {p.runSpeed} | yaw {Find<Node3D>("ActiveRagdoll/CameraPivot")!.Rotation.Y:0.00} pitch {Find<Node3D>("ActiveRagdoll/CameraPivot/SpringArm3D")!.Rotation.X:0.00}");
 			status += Enemy("civilian", Find<CivilianRagdoll>("CivilianRagdoll")?.enemyHealth, "CivilianRagdoll", p);
 			status += Enemy("oldman", Find<OldmanRagdoll>("OldmanRagdoll")?.enemyHealth, "OldmanRagdoll", p);
-			if (Find<AudioStreamPlayer3D>("OldmanRagdoll/hi") is { Playing: true })
+			if (Find<AudioStreamPlayer3D>("OldmanRagdoll/hi") is { Playing: true } hi)
 			{
-				status += " hi playing";
+				status += FormattableString.Invariant($" hi playing at {hi.GetPlaybackPosition():0.00} s");
 			}
 		}
 		return status;

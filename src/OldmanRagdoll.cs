@@ -110,7 +110,8 @@ public partial class OldmanRagdoll : Node3D
         Godot.Vector3 balanceDiff;
         if (distanceToPlayer < 10)
         {
-            hi.Play();
+            if (!hi.Playing)
+                hi.Play();
             directionVector =  (player.Torso.GlobalPosition - Torso.GlobalPosition).Normalized();
         }
         else

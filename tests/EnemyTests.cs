@@ -115,7 +115,8 @@ public class EnemyTests
 		Assert.False(game.Find<AudioStreamPlayer3D>("OldmanRagdoll/hi")!.Playing);
 		CloseIn("OldmanRagdoll", 10);
 		Play("run 60");
-		Assert.True(game.Find<AudioStreamPlayer3D>("OldmanRagdoll/hi")!.Playing);
+		// It plays on from the start of the hi, not restarted every step.
+		Assert.True(game.Find<AudioStreamPlayer3D>("OldmanRagdoll/hi")!.GetPlaybackPosition() > 0.9f);
 		Assert.True(Torso("OldmanRagdoll").Z > home.Z + 1, $"old man at {Torso("OldmanRagdoll")}");
 	}
 
