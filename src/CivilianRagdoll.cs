@@ -102,10 +102,9 @@ public partial class CivilianRagdoll : Node3D
 			directionVector = (player.Torso.GlobalPosition - Torso.GlobalPosition).Normalized();
 		} else {
 			Vector3 vero = -Torso.GlobalPosition + startPosition; 
-			directionVector = vero.Normalized();
+			directionVector = vero.Length() > 0.5f ? vero.Normalized() : Vector3.Zero;
 		}
-		// Normalized() of a zero vector stays zero, so standing exactly on startPosition stops
-		// walking.
+		// Within 0.5 of startPosition the direction is zero, so the NPC stops walking there.
 		if (Math.Abs(directionVector.Length()) > 0.000001){
 			targetSpeed = 1;
 		} else {

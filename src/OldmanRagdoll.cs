@@ -117,10 +117,9 @@ public partial class OldmanRagdoll : Node3D
         else
         {
             Godot.Vector3 ddwad = (-(Torso.GlobalPosition) + startPosition);
-            directionVector = ddwad.Normalized();
+            directionVector = ddwad.Length() > 0.5f ? ddwad.Normalized() : Vector3.Zero;
         }
-        // Normalized() of a zero vector is zero, so standing exactly on the start point stops
-        // walking.
+        // Within 0.5 of the start point the direction is zero, so the enemy stops walking there.
         if(Math.Abs(directionVector.Length()) > 0.000001)
         {
             targetSpeed = 1;
