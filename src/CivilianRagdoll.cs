@@ -101,8 +101,8 @@ public partial class CivilianRagdoll : Node3D
 		if(distanceToPlayer < 10 && AttackTimer.TimeLeft < 0.1){	
 			directionVector = (player.Torso.GlobalPosition - Torso.GlobalPosition).Normalized();
 		} else {
-			Vector3 vero = -Torso.GlobalPosition + startPosition; 
-			directionVector = vero.Length() > 0.5f ? vero.Normalized() : Vector3.Zero;
+			Vector3 toStart = -Torso.GlobalPosition + startPosition; 
+			directionVector = toStart.Length() > 0.5f ? toStart.Normalized() : Vector3.Zero;
 		}
 		// Within 0.5 of startPosition the direction is zero, so the NPC stops walking there.
 		if (Math.Abs(directionVector.Length()) > 0.000001){
@@ -130,7 +130,7 @@ public partial class CivilianRagdoll : Node3D
 			//Walking cycle
 			Vector3 dir = Torso.GlobalBasis.Z;
 			Vector3 leftFoot =                     Torso.GlobalPosition + leftFootOffset.Rotated(Vector3.Up,   Torso.GlobalRotation.Y);
-			Vector3 rightFoot =                     Torso.GlobalPosition + rightFootOffset.Rotated(Vector3.Up,   Torso.GlobalRotation.Y);;
+			Vector3 rightFoot =                     Torso.GlobalPosition + rightFootOffset.Rotated(Vector3.Up,   Torso.GlobalRotation.Y);
 			Vector3 rightFootDir = -rightFootOffset.Normalized();
 			Vector3 leftFootDir =  -leftFootOffset.Normalized();
 			float stepLength = 0.3f;
@@ -143,9 +143,9 @@ public partial class CivilianRagdoll : Node3D
 
 			// Shifting the phase by π keeps the left foot half a cycle behind the right, so the
 			// feet alternate.
-			double dt = (time+Math.PI);
-			Vector3 currentGoalLeftFoot = leftFoot + actualShoulderPoint.Normalized()/10 + -dir*(float)Mathf.Sin(dt)*stepLength +
-									leftFootDir*(((float)Math.Cos((dt - Math.Sin(dt))*Math.PI/(Math.PI - Math.Sin(Math.PI))) - 2f) * (-2f/3f)) * stepLength;
+			double leftTime = (time+Math.PI);
+			Vector3 currentGoalLeftFoot = leftFoot + actualShoulderPoint.Normalized()/10 + -dir*(float)Mathf.Sin(leftTime)*stepLength +
+									leftFootDir*(((float)Math.Cos((leftTime - Math.Sin(leftTime))*Math.PI/(Math.PI - Math.Sin(Math.PI))) - 2f) * (-2f/3f)) * stepLength;
 			debugCube.GlobalPosition = currentGoalLeftFoot;
 			debugSphere.GlobalPosition = currentGoalRightFoot;
 
@@ -155,9 +155,9 @@ public partial class CivilianRagdoll : Node3D
 			// Roughly the time derivative of the goal path above, with the forward term scaled by
 			// deltaTimeMultiple. It gives the PD damping term a target velocity instead of zero.
 			Vector3 rightFootVelocity = -dir*(float)Mathf.Cos(time)*deltaTimeMultiple*stepLength + rightFootDir*(float)((-Mathf.Sin(time-Mathf.Sin(time))*
-								(1-Mathf.Cos(time))*15))*-0.5f*stepLength;
-			Vector3 leftFootVelocity = -dir*(float)Mathf.Cos(dt)*deltaTimeMultiple*stepLength + leftFootDir*(float)((-Mathf.Sin(dt-Mathf.Sin(dt))*
-								(1-Mathf.Cos(dt))*15))*-0.5f*stepLength;
+								(1-Mathf.Cos(time))*deltaTimeMultiple))*-0.5f*stepLength;
+			Vector3 leftFootVelocity = -dir*(float)Mathf.Cos(leftTime)*deltaTimeMultiple*stepLength + leftFootDir*(float)((-Mathf.Sin(leftTime-Mathf.Sin(leftTime))*
+								(1-Mathf.Cos(leftTime))*deltaTimeMultiple))*-0.5f*stepLength;
 
 			// Velocity of a point on a rigid body: v + ω × r, where r is measured from the body
 			// origin.
@@ -194,10 +194,10 @@ public partial class CivilianRagdoll : Node3D
 		// contacts.
 		torsoPidI += error * (float)delta;
 		if (contacts != 0){
-			Vector3 force1 = error * 25000 + speedError * 2300 + torsoPidI * 20000;
-			Torso.ApplyForce(force1);
-			RightCalf.ApplyForce(force1 / -2);
-			LeftCalf.ApplyForce(force1/ -2);
+			Vector3 torsoForce = error * 25000 + speedError * 2300 + torsoPidI * 20000;
+			Torso.ApplyForce(torsoForce);
+			RightCalf.ApplyForce(torsoForce / -2);
+			LeftCalf.ApplyForce(torsoForce/ -2);
 		} else {
 			torsoPidI = Vector3.Zero;
 		}
