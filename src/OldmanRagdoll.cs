@@ -107,7 +107,7 @@ public partial class OldmanRagdoll : Node3D
             player.Strength += 2;
         }
         distanceToPlayer = (Torso.GlobalPosition - player.Torso.GlobalPosition).Length();
-        Godot.Vector3 balanceDiff;
+        Vector3 balanceDiff;
         if (distanceToPlayer < 10)
         {
             if (!hi.Playing)
@@ -116,8 +116,8 @@ public partial class OldmanRagdoll : Node3D
         }
         else
         {
-            Godot.Vector3 ddwad = (-(Torso.GlobalPosition) + startPosition);
-            directionVector = ddwad.Length() > 0.5f ? ddwad.Normalized() : Vector3.Zero;
+            Vector3 toStart = (-(Torso.GlobalPosition) + startPosition);
+            directionVector = toStart.Length() > 0.5f ? toStart.Normalized() : Vector3.Zero;
         }
         // Within 0.5 of the start point the direction is zero, so the enemy stops walking there.
         if(Math.Abs(directionVector.Length()) > 0.000001)
@@ -161,11 +161,11 @@ public partial class OldmanRagdoll : Node3D
                 // a tenth of a unit outward along the shoulder axis, swings fore and aft by
                 // sin(time)·0.3 and lifts along the reversed offset. Sin(PI) is about zero, so the
                 // divisor is about PI/PI = 1.
-                Vector3 newRF = rightFootGlobalLoc + -actualShoulderPoint.Normalized() / 10f + -forwardVector * (float)Math.Sin(time) * sineMod + normalizedRFO * (((float)Math.Cos((time - Math.Sin(time)) * Math.PI / (Math.PI - Math.Sin(Math.PI))) - 2) * (-1.5f / 2.25f)) * sineMod;
+                Vector3 newRF = rightFootGlobalLoc + -actualShoulderPoint.Normalized() / 10f + -forwardVector * (float)Math.Sin(time) * sineMod + normalizedRFO * (((float)Math.Cos((time - Math.Sin(time)) * Math.PI / (Math.PI - Math.Sin(Math.PI))) - 2) * (-2f / 3f)) * sineMod;
                 // Adding PI puts the left foot half a cycle behind the right, so one leg swings
                 // while the other plants.
                 double leftTime = time + Math.PI;
-                Vector3 newLF = leftFootGlobalLoc + actualShoulderPoint.Normalized() / 10f + -forwardVector * (float)Math.Sin(leftTime) * sineMod + normalizedLFO * (((float)Math.Cos((leftTime - Math.Sin(leftTime)) * Math.PI / (Math.PI - Math.Sin(Math.PI))) - 2) * (-1.5f / 2.25f)) * sineMod;
+                Vector3 newLF = leftFootGlobalLoc + actualShoulderPoint.Normalized() / 10f + -forwardVector * (float)Math.Sin(leftTime) * sineMod + normalizedLFO * (((float)Math.Cos((leftTime - Math.Sin(leftTime)) * Math.PI / (Math.PI - Math.Sin(Math.PI))) - 2) * (-2f / 3f)) * sineMod;
 
                 debugCube.GlobalPosition = newLF;
                 debugSphere.GlobalPosition = newRF;
@@ -176,9 +176,9 @@ public partial class OldmanRagdoll : Node3D
                 // Target foot velocity for the spring-damper below. Its forward part is the
                 // derivative of the swing term, scaled by deltaTimeMultiple because time advances
                 // at delta·15.
-                Vector3 rFootVelDiff = -forwardVector * (float)Math.Cos(time) * deltaTimeMultiple * sineMod + normalizedRFO * (float)(-Math.Sin(time - Math.Sin(time)) * (1 - Math.Cos(time)) * 15) * -0.5f * sineMod;
+                Vector3 rFootVelDiff = -forwardVector * (float)Math.Cos(time) * deltaTimeMultiple * sineMod + normalizedRFO * (float)(-Math.Sin(time - Math.Sin(time)) * (1 - Math.Cos(time)) * deltaTimeMultiple) * -0.5f * sineMod;
 
-                Vector3 lFootVelDiff = -forwardVector * (float)Math.Cos(leftTime) * deltaTimeMultiple * sineMod + normalizedLFO * (float)(-Math.Sin(leftTime - Math.Sin(leftTime)) * (1 - Math.Cos(leftTime)) * 15) * -0.5f * sineMod;
+                Vector3 lFootVelDiff = -forwardVector * (float)Math.Cos(leftTime) * deltaTimeMultiple * sineMod + normalizedLFO * (float)(-Math.Sin(leftTime - Math.Sin(leftTime)) * (1 - Math.Cos(leftTime)) * deltaTimeMultiple) * -0.5f * sineMod;
                 // Subtracting the calf's velocity at the foot point turns this into a velocity
                 // error, which damps the foot spring.
                 rFootVelDiff = rFootVelDiff - GetPointVelocity(RightFoot.GlobalPosition, RightCalf);
@@ -223,10 +223,10 @@ public partial class OldmanRagdoll : Node3D
         {
             // PID on the torso position. The calves take half the reaction each, so the body's
             // total external force stays near zero.
-            Vector3 torquedsakl = 25000 * torsoPosDiff + 2300 * torsoVelDiff + 20000 * torsoPidI;
-            Torso.ApplyForce(torquedsakl);
-            RightCalf.ApplyForce(torquedsakl / -2);
-            LeftCalf.ApplyForce(torquedsakl / -2);
+            Vector3 torsoForce = 25000 * torsoPosDiff + 2300 * torsoVelDiff + 20000 * torsoPidI;
+            Torso.ApplyForce(torsoForce);
+            RightCalf.ApplyForce(torsoForce / -2);
+            LeftCalf.ApplyForce(torsoForce / -2);
         }
         else
         {
