@@ -105,7 +105,7 @@ public partial class ActiveRagdoll : Node3D
 	{
 		// With accumulation off, _Input sees every motion event. mouseDelta adds them all up over
 		// the frame.
-		Godot.Input.SetUseAccumulatedInput(false);
+		Input.SetUseAccumulatedInput(false);
 
 		RightFoot!.Connect("body_entered", new Callable(this, nameof(OnRightFootEnter)));
 		RightFoot!.Connect("body_exited", new Callable(this, nameof(OnRightFootExit)));
@@ -128,8 +128,6 @@ public partial class ActiveRagdoll : Node3D
 	public override void _Process(double delta)
 	{
 		cameraPivot!.GlobalPosition = Torso!.GlobalPosition;
-
-		cameraPivot.GlobalPosition = Torso!.GlobalPosition;
 
 		cameraPivot.Rotation += new Vector3(0, -mouseDelta.X * mouseSensitivityX, 0);
 
@@ -179,8 +177,8 @@ public partial class ActiveRagdoll : Node3D
 			// Gait for walking
 
 			Vector3 bodyZ = Torso!.GlobalBasis.Z;
-			Vector3 legz1 = Torso.GlobalPosition + leftFootOffset.Rotated(Vector3.Up, Torso.GlobalRotation.Y);
-			Vector3 legz2 = Torso.GlobalPosition + rightFootOffset.Rotated(Vector3.Up, Torso.GlobalRotation.Y);
+			Vector3 leftFoot = Torso.GlobalPosition + leftFootOffset.Rotated(Vector3.Up, Torso.GlobalRotation.Y);
+			Vector3 rightFoot = Torso.GlobalPosition + rightFootOffset.Rotated(Vector3.Up, Torso.GlobalRotation.Y);
 			
 			Vector3 rightFootDir = -rightFootOffset.Normalized();
 			Vector3 leftFootDir = -leftFootOffset.Normalized();
@@ -192,22 +190,22 @@ public partial class ActiveRagdoll : Node3D
 			// swing of sin(time)·0.3, and a lift along the foot-to-torso direction.
 			// Math.Sin(Math.PI) is near 0, so the divisor is about π. (cos−2)·−footAmp runs from
 			// 0.67 to 2, so the lift is 0.2 to 0.6 after stepScale.
-			Vector3 r = legz2 + -actualShoulderPoint.Normalized() / 10.0f + -bodyZ * (float)Math.Sin(time) * stepScale + rightFootDir * (((float)Math.Cos((time - Math.Sin(time)) * Math.PI / (Math.PI - Math.Sin(Math.PI))) - 2.0f) * -footAmp) * stepScale;
+			Vector3 currentGoalRightFoot = rightFoot + -actualShoulderPoint.Normalized() / 10.0f + -bodyZ * (float)Math.Sin(time) * stepScale + rightFootDir * (((float)Math.Cos((time - Math.Sin(time)) * Math.PI / (Math.PI - Math.Sin(Math.PI))) - 2.0f) * -footAmp) * stepScale;
 			// The left leg runs half a cycle (π) behind the right, so the feet alternate.
-			double l = (time + Math.PI);
-			Vector3 pt2 = legz1 + actualShoulderPoint.Normalized() / 10.0f + -bodyZ * (float)Math.Sin(l) * stepScale + leftFootDir * (((float)Math.Cos((l - Math.Sin(l)) * Math.PI / (Math.PI - Math.Sin(Math.PI))) - 2.0f) * -footAmp) * stepScale;
+			double leftTime = (time + Math.PI);
+			Vector3 currentGoalLeftFoot = leftFoot + actualShoulderPoint.Normalized() / 10.0f + -bodyZ * (float)Math.Sin(leftTime) * stepScale + leftFootDir * (((float)Math.Cos((leftTime - Math.Sin(leftTime)) * Math.PI / (Math.PI - Math.Sin(Math.PI))) - 2.0f) * -footAmp) * stepScale;
 
 
-			debugCube!.GlobalPosition = pt2;
-			debugSphere!.GlobalPosition = r;
+			debugCube!.GlobalPosition = currentGoalLeftFoot;
+			debugSphere!.GlobalPosition = currentGoalRightFoot;
 
-			Vector3 delta1 = r - RightFoot!.GlobalPosition;
-			Vector3 delta2 = pt2 - LeftFoot!.GlobalPosition;
+			Vector3 rightFootError = currentGoalRightFoot - RightFoot!.GlobalPosition;
+			Vector3 leftFootError = currentGoalLeftFoot - LeftFoot!.GlobalPosition;
 
 			// Target foot velocity, roughly the time derivative of the target position. It is
 			// scaled by deltaTimeMultiple because time advances at that rate.
 			Vector3 legVelocity1 = -bodyZ * (float)Math.Cos(time) * deltaTimeMultiple * stepScale + rightFootDir * (float)(-Math.Sin(time - Math.Sin(time)) * (1 - Math.Cos(time)) * deltaTimeMultiple) * -0.5f * stepScale;
-			Vector3 legVelocity2 = -bodyZ * (float)Math.Cos(l) * deltaTimeMultiple * stepScale + leftFootDir * (float)(-Math.Sin(l - Math.Sin(l)) * (1 - Math.Cos(l)) * deltaTimeMultiple) * -0.5f * stepScale;
+			Vector3 legVelocity2 = -bodyZ * (float)Math.Cos(leftTime) * deltaTimeMultiple * stepScale + leftFootDir * (float)(-Math.Sin(leftTime - Math.Sin(leftTime)) * (1 - Math.Cos(leftTime)) * deltaTimeMultiple) * -0.5f * stepScale;
 
 
 			Vector3 deltaVelocity1 = legVelocity1 - GetPointVelocity(RightFoot.GlobalPosition, RightCalf!);
@@ -215,8 +213,8 @@ public partial class ActiveRagdoll : Node3D
 
 			// PD spring pulling each foot to its target: 2000 per unit of distance, 100 per unit
 			// of velocity error.
-			Vector3 force = delta1 * 2000 + deltaVelocity1 * 100;
-			Vector3 force2 = delta2 * 2000 + deltaVelocity2 * 100;
+			Vector3 force = rightFootError * 2000 + deltaVelocity1 * 100;
+			Vector3 force2 = leftFootError * 2000 + deltaVelocity2 * 100;
 
 			// Lever arm from the calf centre to the foot area, so the force acts at the foot.
 			Vector3 r1 = RightFoot!.GlobalPosition - RightCalf!.GlobalPosition;
@@ -244,7 +242,7 @@ public partial class ActiveRagdoll : Node3D
 		goalTorsoPos = (RightCalf!.Position + LeftCalf!.Position) / 2.0f + standingPos * 0.9f;
 
 		Vector3 p = Torso!.Position;
-		Vector3 i = goalTorsoPos - p;
+		Vector3 error = goalTorsoPos - p;
 
 		Vector3 v = (targetSpeed == 0 ? Vector3.Zero : new Vector3(directionVector.X, 0, directionVector.Z) * runSpeed) - Torso!.LinearVelocity;
 
@@ -253,11 +251,11 @@ public partial class ActiveRagdoll : Node3D
 			torsoPidI = Vector3.Zero;
 		}
 		else {
-			torsoPidI += i * (float)delta;
+			torsoPidI += error * (float)delta;
 			// PID on torso position, with v as the damping term toward the run velocity. Each calf
 			// receives half the force in the opposite direction, so the ragdoll gets no net lift
 			// from it.
-			Vector3 torsoForce = 7000 * 3 * i + 700 * 3 * v + 6000 * 3 * torsoPidI;
+			Vector3 torsoForce = 7000 * 3 * error + 700 * 3 * v + 6000 * 3 * torsoPidI;
 			Torso.ApplyForce(torsoForce, default);
 			RightCalf!.ApplyForce(torsoForce / -2f, default);
 			LeftCalf!.ApplyForce(torsoForce / -2f, default);
