@@ -1,4 +1,4 @@
-// The enemies' jobs (8-13 of shared/JOBS.md) and the player's death at their hands, played through
+// The enemies' chase, fight and death, and the player's death at their hands, played through
 // the start program as a person types them.
 using System;
 using Godot;

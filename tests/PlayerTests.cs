@@ -1,4 +1,5 @@
-// The player's jobs (1-7 of shared/JOBS.md), played through the start program as a person types them.
+// The player's mouse look, walk, jump, attack, quit, death and rebirth, played through the start
+// program as a person types them.
 using System;
 using Godot;
 using Xunit;
