@@ -129,8 +129,8 @@ public class Game
 					Typed(word[1]).EmitSignal(word[0] == "touch" ? "body_entered" : "body_exited", Typed(word[2]));
 					return null;
 				case "rebore" when word.Length == 4:
-					Node player = Find<ActiveRagdoll>("ActiveRagdoll") ?? throw new FormatException("no player");
-					((ActiveRagdoll)player).Rebore(int.Parse(word[1]), int.Parse(word[2]), int.Parse(word[3]));
+					ActiveRagdoll player = Find<ActiveRagdoll>("ActiveRagdoll") ?? throw new FormatException("no player");
+					player.Rebore(int.Parse(word[1]), int.Parse(word[2]), int.Parse(word[3]));
 					return null;
 				case "run" when word.Length == 2:
 					for (int n = int.Parse(word[1]); n > 0 && Running; n--)
