@@ -185,7 +185,7 @@ public partial class ActiveRagdoll : Node3D
 
 
 			const float stepScale = 0.3f;
-			const float footAmp = 0.166666666f / 0.25f;
+			const float footAmp = 2f / 3f;
 			// Right foot target: a sideways shift of 0.1 toward the right shoulder, a fore/aft
 			// swing of sin(time)·0.3, and a lift along the foot-to-torso direction.
 			// Math.Sin(Math.PI) is near 0, so the divisor is about π. (cos−2)·−footAmp runs from
